@@ -4,7 +4,6 @@ using QWPlatform.DataIntface.Builders;
 using QWPlatform.OraNoClientDataAccess.Provider;
 using QWPlatform.SystemLibrary;
 using QWPlatform.SystemLibrary.CustomException;
-using QWPlatform.SystemLibrary.Extension;
 using QWPlatform.SystemLibrary.LogManager;
 using System;
 using System.Collections.Generic;

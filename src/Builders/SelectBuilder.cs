@@ -4,7 +4,6 @@ using QWPlatform.DataIntface.Builders;
 using QWPlatform.OraNoClientDataAccess.Provider;
 using QWPlatform.SystemLibrary;
 using QWPlatform.SystemLibrary.CustomException;
-using QWPlatform.SystemLibrary.Extension;
 using QWPlatform.SystemLibrary.LogManager;
 using System;
 using System.Data;
@@ -301,7 +300,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
                 }
                 catch (Exception ex)
                 {
-					LogManager.Logger.Instance.Error("查询对象转换出错,Select<T>:", ex);
+					Logger.Instance.Error("查询对象转换出错,Select<T>:", ex);
 					throw ex;
                 }
             }

@@ -86,7 +86,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
 			// the try, so the builder state is not cleared.
 			if (this.where.Count == 0)
 			{
-				LogManager.Logger.Instance.Warn("警告：全表更新,更新未带条件,无法执行, 表名称:【" + tableName + "】，SQL:" + exeSqltext);
+				Logger.Instance.Warn("警告：全表更新,更新未带条件,无法执行, 表名称:【" + tableName + "】，SQL:" + exeSqltext);
 				return 0;
 			}
 			try

@@ -3,7 +3,6 @@ using QWPlatform.OraNoClientDataAccess.Provider;
 using QWPlatform.SystemLibrary;
 using QWPlatform.SystemLibrary.LogManager;
 using System;
-using QWPlatform.SystemLibrary.Components;
 using System.Data;
 using Oracle.ManagedDataAccess.Client;
 using System.Threading;
