@@ -280,7 +280,7 @@ namespace QWPlatform.OraNoClientDataAccess
             }
             else if (v.GetType().FullName == typeof(OracleBinary).FullName)
             {
-                return v as byte[];
+                return v.Value;
             }
             else if (v.GetType().FullName == typeof(OracleString).FullName)
             {

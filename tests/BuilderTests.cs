@@ -5,7 +5,6 @@ using Oracle.ManagedDataAccess.Client;
 using QWPlatform.DataIntface;
 using QWPlatform.DataIntface.Builders;
 using QWPlatform.DataIntface.Database;
-using QWPlatform.OraNoClientDataAccess.Database;
 using QWPlatform.OraNoClientDataAccess.Provider;
 using QWPlatform.SystemLibrary;
 using QWPlatform.SystemLibrary.CustomException;
@@ -51,6 +50,28 @@ namespace QWPlatform.OraNoClientDataAccess.Tests
         }
 
         [Fact]
+        public void SelectPagesTheOrderedGroupedQueryAndCountsItUnordered()
+        {
+            DataAccessException e = Assert.Throws<DataAccessException>(() => Host.Create<ISelectBuilder>("SelectBuilder")
+                .From("T").Columns("NAME", "COUNT(1)").Where("ID", 1).OrWhere("NAME", "a").GroupBy("NAME").OrderBy("NAME").Paging(2, 10).Select());
+            Assert.Contains("SELECT * FROM (SELECT /*+ first_rows +*/ ROWNUM AS rowno, tab.* FROM (/*自动生成查询SQL*/ SELECT NAME,COUNT(1) FROM T  WHERE ID=:ID OR NAME=:NAME GROUP BY NAME ORDER BY NAME) tab WHERE ROWNUM <=20) table_alias WHERE table_alias.rowno >10", e.Message);
+
+            e = Assert.Throws<DataAccessException>(() => Host.Create<ISelectBuilder>("SelectBuilder")
+                .From("T").Columns("*").OrderBy("NAME").Paging(1, 10).Select(out int total));
+            Assert.Contains("Select count(1) as 总行 From(/*自动生成查询SQL*/ SELECT * FROM T )", e.Message);
+        }
+
+        [Fact]
+        public void SelectBuilderStartsEachQueryAfresh()
+        {
+            ISelectBuilder select = Host.Create<ISelectBuilder>("SelectBuilder");
+            Assert.Throws<DataAccessException>(() => select.From("A").Columns("ID").Where("ID", 1).Select());
+            DataAccessException e = Assert.Throws<DataAccessException>(() => select.From("B").Columns("ID").Where("ID", 2).Select());
+            Assert.Contains("SELECT ID FROM B  WHERE ID=:ID ", e.Message);
+            Assert.Contains("Parameters: :ID=2 (", e.Message);
+        }
+
+        [Fact]
         public void SelectRefusesRepeatedColumnsAndOrConditions()
         {
             ISelectBuilder select = Host.Create<ISelectBuilder>("SelectBuilder");
@@ -79,6 +100,14 @@ namespace QWPlatform.OraNoClientDataAccess.Tests
             Assert.Contains("select 1 from T", e.Message);
             e = Assert.Throws<DataAccessException>(() => Host.Create<ISqlBuilder>("SqlBuilder").SqlText("select ID from T").DataReader());
             Assert.Contains("select ID from T", e.Message);
+        }
+
+        [Fact]
+        public void SqlParametersKeepTheFirstValueOfARepeatedName()
+        {
+            DataAccessException e = Assert.Throws<DataAccessException>(() => Host.Create<ISqlBuilder>("SqlBuilder")
+                .SqlText("delete from T where ID=:id").Parameters("id", 1).Parameters("id", 2).Execute());
+            Assert.Contains("Parameters: :id=1 ", e.Message);
         }
 
         [Fact]
@@ -145,7 +174,7 @@ namespace QWPlatform.OraNoClientDataAccess.Tests
         [Fact]
         public void TransactionOpensOnTheDriverAndBuildersNeedABegunOne()
         {
-            ITransaction trans = new Transaction(Host.ConnectionString);
+            ITransaction trans = Host.CreateTransaction();
             Assert.Throws<OracleException>(() => trans.BeginTrans());
             DataAccessException e = Assert.Throws<DataAccessException>(() => Host.Create<IDeleteBulider>("DeleteBuilder").Delete("T").Where("ID", 1).Execute(trans));
             Assert.Contains("转换oracle事务错误", e.Message);

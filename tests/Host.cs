@@ -1,4 +1,5 @@
 using System;
+using QWPlatform.DataIntface;
 using QWPlatform.OraNoClientDataAccess.Provider;
 
 namespace QWPlatform.OraNoClientDataAccess.Tests
@@ -13,9 +14,19 @@ namespace QWPlatform.OraNoClientDataAccess.Tests
 
         public static T Create<T>(string className)
         {
+            return CreateIn<T>(new OracleProvider().GetDALAssemblyNameSpace(), className);
+        }
+
+        public static ITransaction CreateTransaction()
+        {
+            return CreateIn<ITransaction>(new OracleProvider().GetDALAssemblyNameTransSpace(), "Transaction");
+        }
+
+        private static T CreateIn<T>(string nameSpace, string className)
+        {
             OracleProvider provider = new OracleProvider();
             provider.DBConnectionString = ConnectionString;
-            Type type = typeof(OracleProvider).Assembly.GetType(provider.GetDALAssemblyNameSpace() + "." + className, true);
+            Type type = Array.Find(typeof(OracleProvider).Assembly.GetExportedTypes(), t => t.FullName == nameSpace + "." + className);
             return (T)Activator.CreateInstance(type, provider.DBConnectionString);
         }
     }

@@ -329,6 +329,9 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
 		/// </summary>
 		public void Dispose() {
 			queryColumns.Clear();
+			tables.Clear();
+			queryAndWhere.Clear();
+			parameters.Clear();
 			where.Clear();
 			queryOrWhere.Clear();
 			groupByColumns.Clear();
@@ -371,15 +374,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
 			string orderBydbCols = orderByColumns.ToSplitString(",", "");
 			if(startPage > 0 && pageSize > 0)
 			{
-                // "*" is qualified with the table name because Oracle rejects an unqualified *
-                // next to another select item such as ROWNUM.
-                if (cols == "*")
-                {
-                    cols = tableName + ".* ";
-                }
-                // ROWNUM is exposed as rowno so the outer paging query can filter on it.
-                cols = " /*+ first_rows +*/ ROWNUM AS rowno," + cols;
-                // Page 3 with size 20 gives endIndex 60 and startIndex 40. ROWNUM limits the inner
+                // Page 3 with size 20 gives endIndex 60 and startIndex 40. ROWNUM limits the ordered
                 // query to 60 rows, and SELECT_TEXT_PAGE receives 40.
                 endIndex = startPage * pageSize;
 				startIndex = (startPage - 1) * pageSize;
@@ -404,34 +399,24 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
 				{
 					sql += OrWhere;
 				}
-				if (usePaging)
-				{
-					// The count SQL is captured before the ROWNUM limit, so it counts every
-					// matching row.
-					totalsql += sql;
-					sql += string.Format(" AND ROWNUM <={0}", endIndex); 
-				}
-			}
-			else if(usePaging)
-			{
-				totalsql += sql;
-				sql += string.Format(" WHERE ROWNUM <={0}", endIndex);
 			}
 			//分组条件
 			if (!string.IsNullOrEmpty(GroupCols))
 			{
 				sql += " GROUP BY " + GroupCols;
-				totalsql += " GROUP BY " + GroupCols;
 			}
+			// The count SQL is the plain query without ORDER BY, so it counts every matching row.
+			totalsql = sql;
 			//排序条件
 			if (!string.IsNullOrEmpty(orderBydbCols))
 			{
-				// ORDER BY comes after the ROWNUM filter, so Oracle numbers the rows before
-				// sorting and the sort covers only the first endIndex rows.
 				sql += " ORDER BY " + orderBydbCols;
 			}
 			if (usePaging)
 			{
+				// ROWNUM, exposed as rowno, numbers the rows of the ordered query, so the page follows
+				// the sort.
+				sql = string.Format("SELECT /*+ first_rows +*/ ROWNUM AS rowno, tab.* FROM ({0}) tab WHERE ROWNUM <={1}", sql, endIndex);
 				sql = string.Format(SELECT_TEXT_PAGE, sql, startIndex);
                 totalsql = string.Format(PAGESQLTOTAL, totalsql);
 			}

@@ -67,14 +67,14 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
 		/// <returns></returns>
 		public ISqlBuilder Parameters(string pName, object value)
         {
+			if (pName.Contains(":")==false)
+			{
+				pName = ":" + pName;
+			}
 			// Unlike the IDataParameter overloads, a repeated name is ignored silently and the
 			// first value is kept.
 			if (this.parameters.ContainsKey(pName) == false)
 			{
-				if (pName.Contains(":")==false)
-				{
-					pName = ":" + pName;
-				}
 				OracleParameter p = new OracleParameter(pName, value);
 				if (value?.GetType().Name == "DateTime")
 				{

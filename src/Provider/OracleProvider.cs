@@ -70,9 +70,7 @@ namespace QWPlatform.OraNoClientDataAccess.Provider
 
         public string GetDALAssemblyNameTransSpace()
         {
-            // The leading space is part of the returned string; any caller that does not trim it
-            // gets a namespace with a space in front.
-            return " QWPlatform.OraNoClientDataAccess.Database";
+            return "QWPlatform.OraNoClientDataAccess.Database";
         }
 
         #endregion

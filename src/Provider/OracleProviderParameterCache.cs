@@ -55,11 +55,9 @@ namespace QWPlatform.OraNoClientDataAccess.Provider
             // left open.
             connection.Close();
 
-            if (!includeReturnValueParameter)
+            // Only a function has a return value, derived as its first parameter.
+            if (!includeReturnValueParameter && cmd.Parameters.Count > 0 && cmd.Parameters[0].Direction == ParameterDirection.ReturnValue)
             {
-                // Assumes the first derived parameter is the return value; for a procedure with no
-                // return value this drops the first real argument, and with zero parameters
-                // RemoveAt(0) throws.
                 cmd.Parameters.RemoveAt(0);
             }
 
