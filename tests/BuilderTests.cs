@@ -69,6 +69,9 @@ namespace QWPlatform.OraNoClientDataAccess.Tests
             DataAccessException e = Assert.Throws<DataAccessException>(() => select.From("B").Columns("ID").Where("ID", 2).Select());
             Assert.Contains("SELECT ID FROM B  WHERE ID=:ID ", e.Message);
             Assert.Contains("Parameters: :ID=2 (", e.Message);
+            Assert.Throws<DataAccessException>(() => select.From("A").Columns("ID").Paging(1, 10).Select(out int total));
+            e = Assert.Throws<DataAccessException>(() => select.From("B").Columns("ID").Select());
+            Assert.Contains("SELECT ID FROM B ", e.Message);
         }
 
         [Fact]

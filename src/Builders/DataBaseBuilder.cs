@@ -182,33 +182,36 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
             try
             {
                 // The notification handler and the check timer are static and shared by every
-                // instance, so they are set up only once; the handler is bound to whichever
-                // instance registers first.
-                if (!IsRegEvent)
+                // instance, so they are set up only once, under the lock; the handler is bound to
+                // whichever instance registers first.
+                lock (queryids)
                 {
-                    IsRegEvent = true;
-                    OracleHelper.OnTableChanage += new EventHandler(OracleHelper_OnTableChanage);
-                    //注册自动检查 监听表
-                    _autoCheckListener = new Timer((obj) =>
+                    if (!IsRegEvent)
                     {
-                        // Pushes the timer far out while the check runs so a slow check cannot
-                        // overlap the next tick; the finally block restores the 60-second period
-                        // even when the check throws.
-                        _autoCheckListener.Change(int.MaxValue, int.MaxValue);
-                        try
+                        IsRegEvent = true;
+                        OracleHelper.OnTableChanage += new EventHandler(OracleHelper_OnTableChanage);
+                        //注册自动检查 监听表
+                        _autoCheckListener = new Timer((obj) =>
                         {
-                            TimeCallBack_CheckListener();
-                        }
-                        catch (Exception e)
-                        {
-                            Logger.Instance.Error("定时检查监听表错误", e);
-                        }
-                        finally
-                        {
-                            _autoCheckListener.Change(60 *  1000, 60 * 1000);
-                        }
-                    });
-                    _autoCheckListener.Change(60 * 1000, 60 * 1000);
+                            // Pushes the timer far out while the check runs so a slow check cannot
+                            // overlap the next tick; the finally block restores the 60-second period
+                            // even when the check throws.
+                            _autoCheckListener.Change(int.MaxValue, int.MaxValue);
+                            try
+                            {
+                                TimeCallBack_CheckListener();
+                            }
+                            catch (Exception e)
+                            {
+                                Logger.Instance.Error("定时检查监听表错误", e);
+                            }
+                            finally
+                            {
+                                _autoCheckListener.Change(60 *  1000, 60 * 1000);
+                            }
+                        });
+                        _autoCheckListener.Change(60 * 1000, 60 * 1000);
+                    }
                 }
                 // The key joins connection string and table name with '|', and
                 // TimeCallBack_CheckListener splits it back apart, so a '|' in either part makes
@@ -217,13 +220,16 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
                 var queryid = OracleHelper.RegisterDependencyTable(oracelProvider.DBConnectionString, regTabName, false);
                 // A non-positive queryid, or a key already present, leaves the dictionary
                 // unchanged and only logs; the method still returns true in both cases.
-                if (!queryids.ContainsKey(keyname) && queryid > 0)
+                lock (queryids)
                 {
-                    queryids.Add(keyname, queryid);
-                }
-                else
-                {
-                    Logger.Instance.Info("数据表已被注册监听,无法接收事件。表名称:" + regTabName);
+                    if (!queryids.ContainsKey(keyname) && queryid > 0)
+                    {
+                        queryids.Add(keyname, queryid);
+                    }
+                    else
+                    {
+                        Logger.Instance.Info("数据表已被注册监听,无法接收事件。表名称:" + regTabName);
+                    }
                 }
                 return true;
             }
@@ -266,6 +272,11 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
         /// <returns></returns>
         public bool UnRegisterDependencyTable(string regTabName)
         {
+            // The table leaves the tracked set, so the periodic check does not register it again.
+            lock (queryids)
+            {
+                queryids.Remove(oracelProvider.DBConnectionString + "|" + regTabName);
+            }
             return OracleHelper.UnRegisterDependencyTable(oracelProvider.DBConnectionString, regTabName);
         }
 
@@ -274,9 +285,9 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
         /// </summary>
         private void TimeCallBack_CheckListener()
         {
-            // Holds locker1 during the whole check, including database round trips, so the
-            // one-second clock tick waits until it finishes.
-            lock (locker1)
+            // Holds the lock on queryids, not the clock's locker1, during the whole check, so
+            // the one-second clock tick goes on while the database round trips run.
+            lock (queryids)
             {
                 if(queryids.Count>0)
                 {

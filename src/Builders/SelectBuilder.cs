@@ -219,10 +219,11 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
 		public DataTable Select(out int total)
         {
             // Dispose resets this flag after every query, so the total is only fetched through
-            // this overload.
+            // this overload. Without paging the total is the number of rows returned.
             UseTotalPageCount = true;
+            bool usePaging = pageSize > 0 && startPage > 0;
             DataTable dt = Select(false, 0);
-            total = (int)_page_total;
+            total = usePaging ? (int)_page_total : (dt?.Rows.Count ?? 0);
             return dt;
         }
 
@@ -243,7 +244,16 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
             {
                 if (UseTotalPageCount)
                 {
-                    _page_total = SelectScalr(totalSql, parameters);
+                    try
+                    {
+                        _page_total = SelectScalr(totalSql, parameters);
+                    }
+                    catch
+                    {
+                        // A failed count resets the builder, as a failed query does.
+                        Dispose();
+                        throw;
+                    }
                 }
 			}
 			return QueryTable(sql, parameters);

@@ -181,8 +181,10 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
         public DataTable Select(out int total)
         {
             UseTotalPageCount = true;
+            bool usePaging = this.startPage > 0 && this.pageSize > 0;
             var dt = Select(false, 0);
-            total = (int)_page_total;
+            // Without paging the total is the number of rows returned.
+            total = usePaging ? (int)_page_total : (dt?.Rows.Count ?? 0);
             return dt;
         }
 
@@ -325,8 +327,9 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
             var qParameters = GetSelectParameters();
             try
             {
-                // Only the first row is read. The reader is closed on both paths.
-                OracleDataReader ord = OracleHelper.ExecuteReader(oracelProvider.DBConnectionString, CommandType.Text, sqlText, qParameters);
+                // Only the first row is read. The reader is closed on every path, a failed Read
+                // included.
+                using OracleDataReader ord = OracleHelper.ExecuteReader(oracelProvider.DBConnectionString, CommandType.Text, sqlText, qParameters);
                 if (ord != null && ord.Read())
                 {
                     ord.Close();

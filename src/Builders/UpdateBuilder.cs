@@ -82,11 +82,12 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
 			string wherestring = where.Keys.ToList().ToWhereString(columns.Keys.ToList(), " AND ", ":");
 			string exeSqltext = string.Format(UPDATE_TEXT, tableName, setString, wherestring);
 			OracleParameter[] pParameters = GetCUDParameters();
-			// An update without any condition is refused and returns 0. This return comes before
-			// the try, so the builder state is not cleared.
+			// An update without any condition is refused and returns 0, and the builder state is
+			// cleared as after any update.
 			if (this.where.Count == 0)
 			{
 				Logger.Instance.Warn("警告：全表更新,更新未带条件,无法执行, 表名称:【" + tableName + "】，SQL:" + exeSqltext);
+				Dispose();
 				return 0;
 			}
 			try

@@ -41,6 +41,7 @@ namespace QWPlatform.OraNoClientDataAccess.Database
         public ITransaction BeginTrans()
         {
             transID = Guid.NewGuid().ToString();
+            remainTime = 300;
             transConnection = new OracleConnection(_conStr);
             DBConnectionProvider.Open(transConnection);
             trans = transConnection.BeginTransaction();
@@ -71,10 +72,13 @@ namespace QWPlatform.OraNoClientDataAccess.Database
         {
             try
             {
-                // Commit is not locked, so it can overlap with the timer's Dispose.
-                if (trans != null)
+                // Commit holds the lock, so it cannot overlap with the timer's Dispose.
+                lock (locker)
                 {
-                    trans.Commit();
+                    if (trans != null)
+                    {
+                        trans.Commit();
+                    }
                 }
             }
             catch (Exception ex)
@@ -128,8 +132,7 @@ namespace QWPlatform.OraNoClientDataAccess.Database
                         if (!string.IsNullOrEmpty(pointName))
                         {
                             trans.Rollback(pointName);
-                            // Rolling back to a savepoint returns, but the finally block still
-                            // disposes, so the transaction ends anyway.
+                            // Rolling back to a savepoint returns and keeps the transaction open.
                             return;
                         }
                         trans.Rollback();
@@ -138,15 +141,18 @@ namespace QWPlatform.OraNoClientDataAccess.Database
             }
             catch (Exception ex)
             {
-                // Dispose also runs again in finally; a second call only disposes objects that are
-                // already released.
+                // Without a savepoint Dispose also runs again in finally; a second call only
+                // disposes objects that are already released.
                 Dispose();
                 Logger.Instance.Error("回滚事务错误", ex);
                 throw ex;
             }
             finally
             {
-                Dispose();
+                if (string.IsNullOrEmpty(pointName))
+                {
+                    Dispose();
+                }
             }
         }
 
@@ -220,13 +226,12 @@ namespace QWPlatform.OraNoClientDataAccess.Database
                     {
                         trans.Dispose();
                     }
-                    // The connection is closed only when it is open, so one already closed is not
-                    // disposed here.
+                    // The connection is closed only when it is open, and disposed in any state.
                     if (transConnection != null && transConnection.State == ConnectionState.Open)
                     {
                         transConnection.Close();
-                        transConnection.Dispose();
                     }
+                    transConnection?.Dispose();
                     if (_timer != null)
                     {
                         _timer.Dispose();

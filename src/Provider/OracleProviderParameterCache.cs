@@ -41,7 +41,7 @@ namespace QWPlatform.OraNoClientDataAccess.Provider
 
             // Derives parameters from the database at run time, so each discovery costs a round
             // trip; callers go through the cache to avoid repeating it.
-            OracleCommand cmd = new OracleCommand(spName, connection);
+            using OracleCommand cmd = new OracleCommand(spName, connection);
 
             cmd.CommandTimeout = Trace.SqlManager.ExeCommandTimeout;
             cmd.CommandType = CommandType.StoredProcedure;
@@ -187,8 +187,8 @@ namespace QWPlatform.OraNoClientDataAccess.Provider
             // ARGUMENT_NAME IS NOT NULL drops the unnamed return-value row of functions.
             procSql.Append(" AND U.OBJECT_NAME = :OBJECT_NAME AND ARGUMENT_NAME IS NOT NULL");
             queryParams.Add(new OracleParameter("OBJECT_NAME", proceName.ToUpper()));
-            // Overloads are not filtered, so an overloaded procedure yields the arguments of every
-            // overload in sequence.
+            // An overloaded procedure yields the arguments of its first overload only.
+            procSql.Append(" AND NVL(U.OVERLOAD, '1') = '1'");
             procSql.Append(" ORDER BY U.PACKAGE_NAME, U.OBJECT_NAME, U.OVERLOAD, U.SEQUENCE");
             string querySql = procSql.ToString();
 
@@ -209,8 +209,8 @@ namespace QWPlatform.OraNoClientDataAccess.Provider
                         string ptype = dr.GetValueByName<string>("参数类型");
                         OracleParameter op = new OracleParameter();
                         op.ParameterName = pname;
-                        // Any direction other than IN, including IN/OUT, becomes Output.
-                        op.Direction = pindir == "IN" ? ParameterDirection.Input : ParameterDirection.Output;
+                        // IN is Input, IN/OUT is InputOutput and OUT is Output.
+                        op.Direction = pindir == "IN" ? ParameterDirection.Input : pindir == "IN/OUT" ? ParameterDirection.InputOutput : ParameterDirection.Output;
                         op.OracleDbType = OracleHelper.GetOraDBType(ptype);
                         ps.Add(op);
                     }
