@@ -361,7 +361,7 @@ namespace QWPlatform.OraNoClientDataAccess
             {
                 // Close and Dispose run only while the connection is open, so calling this after
                 // TransCommit or a second time does nothing.
-                if (this.oraclelTrans.Connection.State == System.Data.ConnectionState.Open)
+                if (this.oraclelTrans.Connection.State == ConnectionState.Open)
                 {
                     this.oraclelTrans.Connection.Close();
                     this.oraclelTrans.Connection.Dispose();

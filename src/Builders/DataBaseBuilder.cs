@@ -162,7 +162,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
             }
             catch (Exception e)
             {
-                throw new QWPlatform.SystemLibrary.DataAccessException("执行查询数据异常", sql, e);
+                throw new DataAccessException("执行查询数据异常", sql, e);
             }
             finally
             {
@@ -431,7 +431,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
             }
             catch (Exception e)
             {
-                throw new QWPlatform.SystemLibrary.DataAccessException("执行查询数据异常", sql, e);
+                throw new DataAccessException("执行查询数据异常", sql, e);
             }
             finally
             {

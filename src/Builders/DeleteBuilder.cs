@@ -44,7 +44,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
         {
 
             // Parameter names come from the where keys, for example key ID gives "ID = :ID".
-            string whereStr = @where.Keys.ToList().ToWhereString(" AND ", ":");
+            string whereStr = where.Keys.ToList().ToWhereString(" AND ", ":");
             string sql = string.Format(DELETE_TEXT, tableName, whereStr);
             OracleParameter[] oraclePams = GetCUDParameters();
             try

@@ -164,7 +164,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
 
         }
 
-        public int BulkToDB(System.Data.DataTable dt, string targetTable)
+        public int BulkToDB(DataTable dt, string targetTable)
         {
             throw new NotImplementedException("NoClientDataAccess不支持批量导入数量");
         }

@@ -189,7 +189,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
                         return obj;
                     }
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     // Any conversion failure is rethrown together with the parameter name.
                     throw new DataConvertException("输出参数值类型转换异常,请检查参数类型", paraName, ex);

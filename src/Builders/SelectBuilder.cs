@@ -223,7 +223,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
             UseTotalPageCount = true;
             bool usePaging = pageSize > 0 && startPage > 0;
             DataTable dt = Select(false, 0);
-            total = usePaging ? (int)_page_total : (dt?.Rows.Count ?? 0);
+            total = usePaging ? _page_total : (dt?.Rows.Count ?? 0);
             return dt;
         }
 

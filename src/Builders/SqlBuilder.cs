@@ -184,7 +184,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
             bool usePaging = this.startPage > 0 && this.pageSize > 0;
             var dt = Select(false, 0);
             // Without paging the total is the number of rows returned.
-            total = usePaging ? (int)_page_total : (dt?.Rows.Count ?? 0);
+            total = usePaging ? _page_total : (dt?.Rows.Count ?? 0);
             return dt;
         }
 

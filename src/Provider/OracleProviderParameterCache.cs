@@ -89,7 +89,7 @@ namespace QWPlatform.OraNoClientDataAccess.Provider
             {
                 // Each parameter is cloned so that setting Value on the result does not change the
                 // cached array.
-                clonedParameters[i] = (OracleParameter)((ICloneable)originalParameters[i]).Clone();
+                clonedParameters[i] = (OracleParameter)originalParameters[i].Clone();
             }
             return clonedParameters;
         }
@@ -252,7 +252,7 @@ namespace QWPlatform.OraNoClientDataAccess.Provider
             if (connection == null) throw new ArgumentNullException("connection");
 
             // Works on a clone so the caller's connection is never opened or closed by discovery.
-            using (OracleConnection cloneConnection = (OracleConnection)((ICloneable)connection).Clone())
+            using (OracleConnection cloneConnection = (OracleConnection)connection.Clone())
             {
                 return GetSpParameterSetInternal(cloneConnection, spName, includeReturnValueParameter);
             }
