@@ -255,9 +255,8 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
                 //ResourceName,RowId,Type,Source
                 //ResourceName 数据表名
                 //所影响的行的ROWID信息
-                string tabname, rowid;
-                tabname = mdt.GetValueByName<string>("ResourceName");
-                rowid = mdt.GetValueByName<string>("Rowid");
+                string tabname = mdt.GetValueByName<string>("ResourceName");
+                string rowid = mdt.GetValueByName<string>("Rowid");
                 // The sender must be an OracleDependency, otherwise the cast throws.
                 DependencyEventArgs obj = new DependencyEventArgs(tabname, rowid, ncea.Info, ((OracleDependency)sender).DataSource);
                 DoTableChanage?.Invoke(sender, obj);

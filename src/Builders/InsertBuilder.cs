@@ -133,9 +133,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
             {
                 if (trans == null)
                 {
-                    int result = OracleHelper.ExecuteNonQuery(oracelProvider.DBConnectionString, CommandType.Text, sql, oraclePams);
-
-                    return result;
+                    return OracleHelper.ExecuteNonQuery(oracelProvider.DBConnectionString, CommandType.Text, sql, oraclePams);
                 }
                 else
                 {
@@ -146,9 +144,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
                         throw new Exception("转换oracle事务错误");
                     }
 
-                    int result = OracleHelper.ExecuteNonQuery(oraclelTrans, CommandType.Text, sql, oraclePams);
-                  
-                    return result;
+                    return OracleHelper.ExecuteNonQuery(oraclelTrans, CommandType.Text, sql, oraclePams);
                 }
             }
             catch (Exception ex)

@@ -176,7 +176,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
                 try
                 {
                     // A direct cast is used when the provider type already matches. Otherwise the
-                    // value is converted, then assigned through dynamic so that implicit
+                    // value is converted, then returned through dynamic so that implicit
                     // conversions are resolved at runtime.
                     if (parameter.Value is T)
                     {
@@ -185,8 +185,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders
                     else
                     {
                         dynamic val = ConvertToProgramType(parameter.Value);
-                        T obj = val;
-                        return obj;
+                        return val;
                     }
                 }
                 catch (Exception ex)

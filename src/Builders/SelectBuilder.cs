@@ -303,8 +303,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
                     {
                         // Convert.ChangeType turns, for example, an Oracle NUMBER returned as
                         // decimal 5 into int 5. It throws for types that are not IConvertible.
-                        object convertVal = Convert.ChangeType(val, outType);
-                        return (T)convertVal;
+                        return (T)Convert.ChangeType(val, outType);
                     }
                     return (T)val;
                 }

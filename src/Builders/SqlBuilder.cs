@@ -255,8 +255,7 @@ namespace QWPlatform.OraNoClientDataAccess.Builders {
                     Type outType = typeof(T);
                     if (!inType.Equals(outType))
                     {
-                        object convertVal = Convert.ChangeType(val, outType);
-                        return (T)convertVal;
+                        return (T)Convert.ChangeType(val, outType);
                     }
                     return (T)val;
                 }

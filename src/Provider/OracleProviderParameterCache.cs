@@ -273,14 +273,11 @@ namespace QWPlatform.OraNoClientDataAccess.Provider
             // procedure are cached separately.
             string hashKey = connection.ConnectionString + ":" + spName + (includeReturnValueParameter ? ":include ReturnValue Parameter" : "");
 
-            OracleParameter[] cachedParameters;
-
-            cachedParameters = paramCache[hashKey] as OracleParameter[];
+            OracleParameter[] cachedParameters = paramCache[hashKey] as OracleParameter[];
             if (cachedParameters == null)
             {
-                OracleParameter[] spParameters = DiscoverSpParameterSet(connection, spName, includeReturnValueParameter);
-                paramCache[hashKey] = spParameters;
-                cachedParameters = spParameters;
+                cachedParameters = DiscoverSpParameterSet(connection, spName, includeReturnValueParameter);
+                paramCache[hashKey] = cachedParameters;
             }
 
             // Callers always get a clone, including on the first, uncached call.
