@@ -1,5 +1,5 @@
 // The host's part: sets the connection string on the provider, creates the builders and the
-// transaction by reflection from the namespaces it names, and runs one step for each job.
+// transaction by reflection from the namespaces it names, and runs one step for each kind of call.
 using Oracle.ManagedDataAccess.Types;
 using QWPlatform.DataIntface;
 using QWPlatform.DataIntface.Builders;

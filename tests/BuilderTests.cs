@@ -13,8 +13,9 @@ using Xunit;
 namespace QWPlatform.OraNoClientDataAccess.Tests
 {
     /// <summary>
-    /// One test a job through the builders as the host creates them; a call that reaches the
-    /// database fails to connect and its DataAccessException carries the SQL and parameters.
+    /// One test for each kind of call through the builders as the host creates them; a call that
+    /// reaches the database fails to connect and its DataAccessException carries the SQL and
+    /// parameters.
     /// </summary>
     public class BuilderTests
     {
